@@ -200,7 +200,7 @@ public class Installer {
         if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative) || relative.IndexOf(':') >= 0) throw new Exception("Archive invalide.");
         string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         // The trailing separator stops a sibling such as "Game2" from matching the root "Game".
-        string prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new Exception("Chemin d'archive invalide.");
         return full;
     }
