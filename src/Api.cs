@@ -22,7 +22,7 @@ namespace ZenreLia
 
     public class Api : IDisposable
     {
-        public const string BaseUrl = "https://network.launcher.example";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("LAUNCHER_API_URL") ?? "https://network.launcher.example";
         public static readonly string StateDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenreLia");
 
         private readonly HttpClient http;

@@ -44,11 +44,11 @@ public class Installer {
         // size, plus 100 MB; for a 1 GB archive unpacking to 3 GB that is 1 + 6 GB + 100 MB.
         if (di.AvailableFreeSpace < g.size + g.unpackedSize * 2 + 100L * 1024 * 1024) throw new Exception("Espace disque insuffisant pour la mise à jour.");
         string token = await api.Access(); string base_ = token;
-        // Redirects are not followed, so the bearer token is sent only to the fixed download host.
+        // Redirects are not followed, so the bearer token is sent only to the set download host.
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
         using (var client = new HttpClient(handler)) {
             client.Timeout = Timeout.InfiniteTimeSpan;
-            using (var request = new HttpRequestMessage(HttpMethod.Get, "https://downloads.example" + g.downloadPath)) {
+            using (var request = new HttpRequestMessage(HttpMethod.Get, (Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_URL") ?? "https://downloads.example") + g.downloadPath)) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", base_);
                 using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel)) {
                     if (!response.IsSuccessStatusCode) throw new ApiError((int)response.StatusCode, "Téléchargement indisponible. Réessaie.");
