@@ -127,6 +127,9 @@ public class Installer {
                 // moved into place from a .tmp file, so Recover never reads a half-written record
                 // or one that lists files without a saved copy.
                 File.WriteAllText(tx + ".tmp", api.Serialize(new Transaction { sha256 = g.sha256, replaced = replaced, created = created })); File.Move(tx + ".tmp", tx);
+                // An old manifest with this same hash (a reinstall) would prove nothing to Recover, so it
+                // goes before the copy phase and only the manifest written below marks it finished.
+                if (old != null && old.sha256 == g.sha256) File.Delete(manifest);
                 foreach (var rel in affected) {
                     string destination = SafePath(target, rel);
                     if (seen.Contains(rel)) { Directory.CreateDirectory(Path.GetDirectoryName(destination)); File.Copy(SafePath(fresh, rel), destination, true); }
@@ -159,8 +162,8 @@ public class Installer {
         if (File.Exists(manifest)) complete = api.Parse<Installed>(File.ReadAllText(manifest)).sha256 == tr.sha256;
         string backup = Path.Combine(stage, "backup"); NoLinks(backup);
         // A manifest whose sha256 matches the transaction proves the copy phase finished, because
-        // the manifest is replaced last; otherwise the replaced files are restored from backup and
-        // the created ones removed.
+        // the manifest is replaced last and Install removes one of the same hash before copying;
+        // otherwise the replaced files are restored from backup and the created ones removed.
         if (!complete) Rollback(target, backup, tr.replaced, tr.created);
         File.Delete(tx); if (Directory.Exists(backup)) Directory.Delete(backup, true);
     }
