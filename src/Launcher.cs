@@ -173,7 +173,6 @@ public class Launcher
         Find<Button>(name).Click += async (_, _) =>
         {
             try { await action(); }
-            catch (OperationCanceledException) { Status("Téléchargement annulé."); }
             catch (Exception ex) { Error(ex); }
         };
     }
@@ -286,6 +285,9 @@ public class Launcher
             await installer.Install(selected, progress, update.Token);
             Status("Jeu mis à jour.");
         }
+        // Only the user's own cancel, from the button or the closing window, is reported here, so it
+        // reaches no caller; any other cancellation, such as a timeout, goes on to Error.
+        catch (OperationCanceledException) when (update.IsCancellationRequested) { Status("Téléchargement annulé."); }
         finally
         {
             // Nulling update keeps the cancel button and the Closing handler from using a disposed
@@ -347,8 +349,8 @@ public class Launcher
 
     private void Error(Exception ex)
     {
-        // User cancellations are caught earlier by Click; a TaskCanceledException that gets here
-        // is treated as a connection problem.
+        // User cancellations are caught earlier by EnsureInstalled; a TaskCanceledException that gets
+        // here is treated as a connection problem.
         if (ex is HttpRequestException || ex is TaskCanceledException) Status("Connexion indisponible. Vérifie Internet puis réessaie.", true);
         else if (ex is ApiError error)
         {
