@@ -43,13 +43,13 @@ public class Installer {
         // Room is required for the archive, the extracted content and a backup of up to the same
         // size, plus 100 MB; for a 1 GB archive unpacking to 3 GB that is 1 + 6 GB + 100 MB.
         if (di.AvailableFreeSpace < g.size + g.unpackedSize * 2 + 100L * 1024 * 1024) throw new Exception("Espace disque insuffisant pour la mise à jour.");
-        string token = await api.Access(); string base_ = token;
+        string token = await api.Access();
         // Redirects are not followed, so the bearer token is sent only to the set download host.
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
         using (var client = new HttpClient(handler)) {
             client.Timeout = Timeout.InfiniteTimeSpan;
             using (var request = new HttpRequestMessage(HttpMethod.Get, (Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_URL") ?? "https://downloads.example") + g.downloadPath)) {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", base_);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel)) {
                     if (!response.IsSuccessStatusCode) throw new ApiError((int)response.StatusCode, "Téléchargement indisponible. Réessaie.");
                     using (var source = await response.Content.ReadAsStreamAsync())
@@ -177,7 +177,7 @@ public class Installer {
             return installed.sha256 == g.sha256 && File.Exists(Executable(g)) && installed.files != null && installed.files.All(name => File.Exists(SafePath(DirectoryFor(g), name)));
         } catch { return false; }
     }
-        public string ExistingToken(Game g) {
+    public string ExistingToken(Game g) {
         if (g.gameId != "flo") return null;
         string start = Path.Combine(DirectoryFor(g), "_start.bat"); if (!File.Exists(start)) return null;
         // Only a token of the form "flo_" followed by 64 characters is taken from the existing
