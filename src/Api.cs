@@ -76,10 +76,10 @@ namespace ZenreLia
             Array.Clear(bytes, 0, bytes.Length);
             // The encrypted bytes go to a temporary file first, then replace or become
             // session.dat, so a failed write never leaves a half-written session file.
-            var go = SessionPath + ".tmp";
-            System.IO.File.WriteAllBytes(go, encrypted);
-            if (System.IO.File.Exists(SessionPath)) System.IO.File.Replace(go, SessionPath, null);
-            else System.IO.File.Move(go, SessionPath);
+            var temporary = SessionPath + ".tmp";
+            System.IO.File.WriteAllBytes(temporary, encrypted);
+            if (System.IO.File.Exists(SessionPath)) System.IO.File.Replace(temporary, SessionPath, null);
+            else System.IO.File.Move(temporary, SessionPath);
         }
 
         public async Task<bool> Restore()
