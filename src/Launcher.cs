@@ -235,10 +235,9 @@ public class Launcher
             selected = catalog.games.FirstOrDefault(g => g.gameId == previous) ?? catalog.games.FirstOrDefault();
             foreach (var game in catalog.games)
             {
-                var g = game;
-                var b = new Button { Content = g.title, Margin = new Thickness(0, 0, 0, 8), Padding = new Thickness(12, 14, 12, 14), HorizontalContentAlignment = HorizontalAlignment.Left };
+                var b = new Button { Content = game.title, Margin = new Thickness(0, 0, 0, 8), Padding = new Thickness(12, 14, 12, 14), HorizontalContentAlignment = HorizontalAlignment.Left };
                 // Switching games resets the choice to create a new player.
-                b.Click += async (_, _) => { if (busy) return; selected = g; allowNewPlayer = false; try { installer.Recover(selected); Render(); await EnsureInstalled(); } catch (Exception ex) { Error(ex); } };
+                b.Click += async (_, _) => { if (busy) return; selected = game; allowNewPlayer = false; try { installer.Recover(selected); Render(); await EnsureInstalled(); } catch (Exception ex) { Error(ex); } };
                 list.Children.Add(b);
             }
             if (selected is null) { Text("GameTitle", "La bibliothèque arrive bientôt."); Find<Button>("PlayButton").IsEnabled = false; Status("Aucun jeu publié."); return; }
