@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.IO.Compression;
 
 namespace ZenreLia
 {

@@ -1,11 +1,6 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace ZenreLia
 {
